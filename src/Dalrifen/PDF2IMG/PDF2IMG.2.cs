@@ -34,6 +34,10 @@ namespace Dalrifen.PDF2IMG
         private bool isXPSFormat(string inputPath)
         {
             bool validity = false;
+            if (!File.Exists(inputPath))
+            {
+                return validity;
+            }
             var b = File.ReadAllBytes(inputPath);
 
             char[] bSearch = { 'P', 'K', '\x0003', '\x0004' };
@@ -419,13 +423,130 @@ namespace Dalrifen.PDF2IMG
                 RetrieveLastErrorInfoAndThenThrowException("Multipage");
             }
         }
+
+        private void ReleasePageMemory()
+        {
+            if (m_imageConversionPtr != nint.Zero && PlatformInvoke.pdf2img_release_pagemem(m_imageConversionPtr) != SUCCESS_RETURNCODE)
+            {
+                RetrieveLastErrorInfoAndThenThrowException("Release Page Memory");
+            }
+        }
+
+        private void ReleaseConversion()
+        {
+            if (m_imageConversionPtr == nint.Zero)
+            {
+                return;
+            }
+            if (PlatformInvoke.pdf2img_destroy_conversion(m_imageConversionPtr) != SUCCESS_RETURNCODE)
+            {
+                RetrieveLastErrorInfoAndThenThrowException("Release Conversion");
+            }
+            m_imageConversionPtr = nint.Zero;
+            m_numPages = 0;
+        }
+
+        private void SetInputColorProfileOptions()
+        {
+            var profile = m_imageConversionOptions.InputColorProfileOptions;
+            if (profile != null)
+            {
+                SetColorProfile("Input Color Profile", profile.Path, profile.Buffer, profile.Description, profile.OutputIntent,
+                    PlatformInvoke.pdf2img_set_input_color_profile_from_buffer, PlatformInvoke.pdf2img_set_input_color_profile_from_description, PlatformInvoke.pdf2img_set_input_color_profile_from_output_intent);
+            }
+        }
+
+        private void SetOutputColorProfileOptions()
+        {
+            var profile = m_imageConversionOptions.OutputColorProfileOptions;
+            if (profile != null)
+            {
+                SetColorProfile("Output Color Profile", profile.Path, profile.Buffer, profile.Description, profile.OutputIntent,
+                    PlatformInvoke.pdf2img_set_color_profile_from_buffer, PlatformInvoke.pdf2img_set_color_profile_from_description, PlatformInvoke.pdf2img_set_color_profile_from_output_intent);
+            }
+        }
+
+        /// <summary>
+        /// Sends the one profile source that is set: the file at path or the buffer as bytes, else the
+        /// description, else the output intent. Nothing is sent when no source is set.
+        /// </summary>
+        private void SetColorProfile(string name, string path, byte[]? buffer, string? description, string? outputIntent,
+            Func<nint, nint, int, int> fromBuffer, Func<nint, string, int> fromDescription, Func<nint, string, int> fromOutputIntent)
+        {
+            var returnCode = SUCCESS_RETURNCODE;
+            if (!String.IsNullOrEmpty(path))
+            {
+                buffer = File.ReadAllBytes(path);
+            }
+            if (buffer != null)
+            {
+                var pinnedBuffer = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+                try
+                {
+                    returnCode = fromBuffer(m_imageConversionPtr, pinnedBuffer.AddrOfPinnedObject(), buffer.Length);
+                }
+                finally
+                {
+                    pinnedBuffer.Free();
+                }
+            }
+            else if (!String.IsNullOrEmpty(description))
+            {
+                returnCode = fromDescription(m_imageConversionPtr, description);
+            }
+            else if (!String.IsNullOrEmpty(outputIntent))
+            {
+                returnCode = fromOutputIntent(m_imageConversionPtr, outputIntent);
+            }
+            if (returnCode != SUCCESS_RETURNCODE)
+            {
+                RetrieveLastErrorInfoAndThenThrowException(name);
+            }
+        }
         #endregion
         #region Wrapper Properties
         public bool EnableThrowingExceptionsForWarnings { get => m_enableThrowingExceptionsForWarnings; set => m_enableThrowingExceptionsForWarnings = value; }
+
+        /// <summary>
+        /// The options are validated, and corrected in place while warnings are off, before they are
+        /// kept. With a document loaded they reach the engine at once; otherwise LoadInput sends them.
+        /// </summary>
+        public ImageConversionOptions? ImageConversionOptions
+        {
+            get => m_imageConversionOptions;
+            set
+            {
+                ValidateImageConversionOptions(value);
+                m_imageConversionOptions = value;
+                if (m_imageConversionPtr != nint.Zero)
+                {
+                    SetNativeImageConversionOptions();
+                }
+            }
+        }
         #endregion
         #endregion
 
         private nint m_imageConversionPtr;
+
+        /// <summary>
+        /// Initialises the engine. An engine without a licence refuses to start.
+        /// </summary>
+        public PDF2IMG()
+        {
+            var initParams = new PlatformInvoke.PDF2IMGInitParams();
+            initParams.size = Marshal.SizeOf<PlatformInvoke.PDF2IMGInitParams>();
+            var returnCode = PlatformInvoke.pdf2img_init_ex(ref initParams);
+            if (returnCode == LICENSE_ERROR_RETURNCODE)
+            {
+                throw new PDF2IMGException("The PDF2IMG library is not licensed.");
+            }
+            if (returnCode != SUCCESS_RETURNCODE)
+            {
+                RetrieveLastErrorInfoAndThenThrowException("Initializing PDF2IMG Library");
+            }
+        }
+
         /// <summary>
         /// Page memory is released first, then the conversion, then the library.
         /// </summary>
