@@ -621,7 +621,7 @@ namespace Dalrifen.PDF2IMG
             ValidateAppearances(1, (uint)m_numPages);
 
             ReleasePageMemory();
-            // With warnings off, only the options object is switched to TIFF.
+            // With warnings off, the options object and the engine are switched to TIFF.
             if (m_imageConversionOptions.OutputType != OutputType.TIFF)
             {
                 if (m_enableThrowingExceptionsForWarnings)
@@ -629,6 +629,10 @@ namespace Dalrifen.PDF2IMG
                     throw new PDF2IMGWarningException("Output Type must be TIFF.");
                 }
                 m_imageConversionOptions.OutputType = OutputType.TIFF;
+                if (PlatformInvoke.pdf2img_set_output_type(m_imageConversionPtr, (PlatformInvoke.OutputTypeCode)m_imageConversionOptions.OutputType) != SUCCESS_RETURNCODE)
+                {
+                    RetrieveLastErrorInfoAndThenThrowException("Output Type");
+                }
             }
 
             EnableMultiPage(true);

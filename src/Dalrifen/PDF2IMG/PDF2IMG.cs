@@ -29,12 +29,8 @@ namespace Dalrifen.PDF2IMG
       public byte[] Buffer { get => buffer; set { buffer = value; path = String.Empty; outputIntent = String.Empty; description = String.Empty; } }
       public string? Description { get => description; set { description = value; path = String.Empty; buffer = null; outputIntent = String.Empty; } }
       public string? OutputIntent { get => outputIntent; set { outputIntent = value; description = String.Empty; path = String.Empty; buffer = null; description = String.Empty; } }
-      /// <summary>
-      /// Setting RenderIntent also clears Path, Buffer and Description, so set it before choosing
-      /// the profile source or the source is wiped.
-      /// </summary>
       public RenderIntent renderIntent;
-      public RenderIntent RenderIntent { get => renderIntent; set { renderIntent = value; description = String.Empty; path = String.Empty; buffer = null;  description = String.Empty; } }
+      public RenderIntent RenderIntent { get => renderIntent; set => renderIntent = value; }
    }
         
    public class JPEGConversionOptions {
