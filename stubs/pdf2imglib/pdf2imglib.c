@@ -169,6 +169,11 @@ EXPORT int pdf2img_destroy_conversion(conversion *c)
 	return 0;
 }
 
+static int bad_page(conversion *c, unsigned number, const char *function)
+{
+	return number < 1 || number > (unsigned)c->pages ? fail(c, NULL, "%s: page %u is not in 1..%d", function, number, c->pages) : 0;
+}
+
 EXPORT int pdf2img_release_pagemem(conversion *c)
 {
 	return c ? done(c) : fail(NULL, NULL, "pdf2img_release_pagemem: no conversion");
@@ -661,9 +666,7 @@ EXPORT int pdf2img_convert_page(conversion *c, unsigned number, const char *path
 	fz_var(tiff);
 	if (!c)
 		return fail(NULL, NULL, "pdf2img_convert_page: no conversion");
-	if (number < 1 || number > (unsigned)c->pages)
-		return fail(c, NULL, "pdf2img_convert_page: page %u is not in 1..%d", number, c->pages);
-	if (pdf2img_verify_options(c))
+	if (bad_page(c, number, "pdf2img_convert_page") || pdf2img_verify_options(c))
 		return -1;
 	if (c->multipage && !c->tiff)
 		return fail(c, NULL, "pdf2img_convert_page: multi-page output is on but not started");
@@ -746,11 +749,11 @@ static float page_size(conversion *c, unsigned number, int height)
 	fz_var(page);
 	if (!c)
 	{
-		fail(NULL, NULL, "no conversion");
+		fail(NULL, NULL, "%s: no conversion", height ? "pdf2img_get_page_height" : "pdf2img_get_page_width");
 		return -2;
 	}
-	if (number < 1 || number > (unsigned)c->pages)
-		return fail(c, NULL, "page %u is not in 1..%d", number, c->pages);
+	if (bad_page(c, number, height ? "pdf2img_get_page_height" : "pdf2img_get_page_width"))
+		return -1;
 	fz_try(ctx)
 	{
 		page = fz_load_page(ctx, c->doc, number - 1);
@@ -803,8 +806,8 @@ EXPORT int pdf2img_get_region_remove_white_margins(conversion *c, unsigned numbe
 	fz_var(pix);
 	if (!c)
 		return fail(NULL, NULL, "pdf2img_get_region_remove_white_margins: no conversion");
-	if (number < 1 || number > (unsigned)c->pages)
-		return fail(c, NULL, "pdf2img_get_region_remove_white_margins: page %u is not in 1..%d", number, c->pages);
+	if (bad_page(c, number, "pdf2img_get_region_remove_white_margins"))
+		return -1;
 	gray = *c;
 	gray.region = CROP, gray.hres = gray.vres = 72, gray.width = gray.height = 0, gray.cs = GRAY, gray.manage = gray.reverse = 0;
 	fz_try(ctx)
