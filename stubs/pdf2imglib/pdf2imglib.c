@@ -273,14 +273,15 @@ static cmsHPROFILE output_intent_profile(conversion *c, const char *name)
 	{
 		pdf_obj *intents = c->pdf ? pdf_dict_getp(ctx, pdf_trailer(ctx, c->pdf), "Root/OutputIntents") : NULL;
 		unsigned char *data;
+		size_t size;
 		for (int i = 0; i < pdf_array_len(ctx, intents) && !buffer; i++)
 		{
 			pdf_obj *intent = pdf_array_get(ctx, intents, i);
 			if (!strcmp(pdf_dict_get_text_string(ctx, intent, PDF_NAME(OutputConditionIdentifier)), name))
 				buffer = pdf_load_stream(ctx, pdf_dict_get(ctx, intent, PDF_NAME(DestOutputProfile)));
 		}
-		if (buffer)
-			profile = cmsOpenProfileFromMem(data, fz_buffer_storage(ctx, buffer, &data));
+		if (buffer && (size = fz_buffer_storage(ctx, buffer, &data)) > 0)
+			profile = cmsOpenProfileFromMem(data, size);
 	}
 	fz_always(ctx)
 		fz_drop_buffer(ctx, buffer);
