@@ -178,6 +178,8 @@ public class PDF2IMGTests : IDisposable
         var options = Options(OutputType.PNG);
         // ImageSharp reads the frames of a TIFF only when they have one size.
         (options.OuputWidth, options.OutputHeight) = (100, 100);
+        // The TIFF settings kept with PNG options reach the engine with the switch.
+        options.TIFFConversionOptions.Compression = TIFFCompression.None;
         engine.ImageConversionOptions = options;
         engine.LoadInput(Data("sample.pdf"));
         engine.ConvertAllPagesToTIFFImage(Output("all.tif"));
@@ -185,6 +187,7 @@ public class PDF2IMGTests : IDisposable
         using (var image = Image.Load(Output("all.tif")))
         {
             Assert.Equal(2, image.Frames.Count);
+            Assert.Equal(TiffCompression.None, image.Frames.RootFrame.Metadata.GetTiffMetadata().Compression);
         }
 
         engine.ImageConversionOptions = Options(OutputType.PNG);

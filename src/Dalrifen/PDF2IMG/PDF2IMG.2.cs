@@ -66,9 +66,9 @@ namespace Dalrifen.PDF2IMG
                 throw new PDF2IMGException("Image Conversion Options must be set.");
             }
 
-            // m_numPages comes from LoadInput. Before any document is loaded it is 0, so every
-            // page number fails this check.
-            if (pageNumber > m_numPages)
+            // Pages count from 1. m_numPages comes from LoadInput. Before any document is loaded it
+            // is 0, so every page number fails this check.
+            if (pageNumber == 0 || pageNumber > m_numPages)
             {
                 throw new PDF2IMGException("Invalid page number specified");
             }
@@ -621,7 +621,8 @@ namespace Dalrifen.PDF2IMG
             ValidateAppearances(1, (uint)m_numPages);
 
             ReleasePageMemory();
-            // With warnings off, the options object and the engine are switched to TIFF.
+            // With warnings off, the options object is switched to TIFF and sent again, so the engine
+            // also gets the TIFF settings.
             if (m_imageConversionOptions.OutputType != OutputType.TIFF)
             {
                 if (m_enableThrowingExceptionsForWarnings)
@@ -629,10 +630,7 @@ namespace Dalrifen.PDF2IMG
                     throw new PDF2IMGWarningException("Output Type must be TIFF.");
                 }
                 m_imageConversionOptions.OutputType = OutputType.TIFF;
-                if (PlatformInvoke.pdf2img_set_output_type(m_imageConversionPtr, (PlatformInvoke.OutputTypeCode)m_imageConversionOptions.OutputType) != SUCCESS_RETURNCODE)
-                {
-                    RetrieveLastErrorInfoAndThenThrowException("Output Type");
-                }
+                SetNativeImageConversionOptions();
             }
 
             EnableMultiPage(true);
