@@ -28,7 +28,7 @@ namespace Dalrifen.PDF2IMG
       public string Path  { get => path; set { path = value; buffer = null; outputIntent = String.Empty; description = String.Empty; } }
       public byte[] Buffer { get => buffer; set { buffer = value; path = String.Empty; outputIntent = String.Empty; description = String.Empty; } }
       public string? Description { get => description; set { description = value; path = String.Empty; buffer = null; outputIntent = String.Empty; } }
-      public string? OutputIntent { get => outputIntent; set { outputIntent = value; description = String.Empty; path = String.Empty; buffer = null; description = String.Empty; } }
+      public string? OutputIntent { get => outputIntent; set { outputIntent = value; description = String.Empty; path = String.Empty; buffer = null; } }
       public RenderIntent renderIntent;
       public RenderIntent RenderIntent { get => renderIntent; set => renderIntent = value; }
    }

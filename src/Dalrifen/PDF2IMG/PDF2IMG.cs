@@ -189,7 +189,7 @@ namespace Dalrifen.PDF2IMG
 
             
             //check for tiff if it supports G3 G4 JPEG
-            if ((int)options.TIFFConversionOptions.Compression > 4 || (int)options.TIFFConversionOptions.Compression < 0 )
+            if (options.TIFFConversionOptions.Compression > TIFFCompression.JPEG || options.TIFFConversionOptions.Compression < TIFFCompression.None)
             {
                 throw new PDF2IMGException("Invalid TIFF Compression specified.");
             }
@@ -418,7 +418,7 @@ namespace Dalrifen.PDF2IMG
 
         private void EnableMultiPage(bool onOff)
         {
-            if (PlatformInvoke.pdf2img_set_multipage(m_imageConversionPtr, (ushort)(onOff ? 1 : 0)) != SUCCESS_RETURNCODE)
+            if (PlatformInvoke.pdf2img_set_multipage(m_imageConversionPtr, (ushort)(onOff ? MULTIPAGE_ENABLE : MULTIPAGE_DISABLE)) != SUCCESS_RETURNCODE)
             {
                 RetrieveLastErrorInfoAndThenThrowException("Multipage");
             }
@@ -695,7 +695,7 @@ namespace Dalrifen.PDF2IMG
         {
             var getPageWidthReturnVal = PlatformInvoke.pdf2img_get_page_width(m_imageConversionPtr, pageNumber);
             // The engine returns -1 for an invalid page and -2 for an invalid conversion object.
-            if (getPageWidthReturnVal == -1)
+            if (getPageWidthReturnVal == ERROR_RETURNCODE)
             { RetrieveLastErrorInfoAndThenThrowException("Page number invalid"); }
             if (getPageWidthReturnVal == -2)
             { RetrieveLastErrorInfoAndThenThrowException("ImageConversion object invalid"); }
@@ -705,7 +705,7 @@ namespace Dalrifen.PDF2IMG
         public float GetPageHeight(uint pageNumber)
         {
             var getPageHeightReturnVal = PlatformInvoke.pdf2img_get_page_height(m_imageConversionPtr, pageNumber);
-            if (getPageHeightReturnVal == -1)
+            if (getPageHeightReturnVal == ERROR_RETURNCODE)
             { RetrieveLastErrorInfoAndThenThrowException("Page number invalid"); }
             if (getPageHeightReturnVal == -2)
             { RetrieveLastErrorInfoAndThenThrowException("ImageConversion object invalid"); }
