@@ -38,13 +38,13 @@ namespace Dalrifen.PDF2IMG
             {
                 return validity;
             }
-            var b = File.ReadAllBytes(inputPath);
+            var fileBytes = File.ReadAllBytes(inputPath);
 
-            char[] bSearch = { 'P', 'K', '\x0003', '\x0004' };
+            char[] zipHeader = { 'P', 'K', '\x0003', '\x0004' };
 
-            for (int i = 0; i < bSearch.Length && b.Length >= bSearch.Length; i++)
+            for (int i = 0; i < zipHeader.Length && fileBytes.Length >= zipHeader.Length; i++)
             {
-                if (b[i] == bSearch[i])
+                if (fileBytes[i] == zipHeader[i])
                 {
                     validity = true;
                 }
